@@ -13,7 +13,13 @@ namespace FallingTree
         public bool domino { get; set; } = true;
         public string fallDir { get; set; } = "forward"; // forward | backwards | random
 
-        public void ApplyToRuntime() { }
+        public void ApplyToRuntime()
+        {
+            FallingEntityPatch.SetPlaceMode(place);
+            FallingEntityPatch.SetLeavesPlaceMode(placeLeaves);
+            FallingEntityPatch.SetDominoMode(domino);
+            FallingEntityPatch.SetFallDirectionFromString(fallDir);
+        }
     }
 
     internal static class FallingTreeConfig
