@@ -7,6 +7,6 @@ string line;
 while ((line = Console.ReadLine()) != null)
 {
     try { Console.Write(game.Run(line)); }
-    catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException) { Console.WriteLine("error: " + e.Message); }
+    catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException || e is KeyNotFoundException) { Console.WriteLine("error: " + e.Message); }
 }
 game.Run("unload");

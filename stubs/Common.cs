@@ -14,7 +14,7 @@ namespace Vintagestory.API.Common
 {
     public enum EnumAppSide { Server, Client }
     public enum EnumBlockMaterial { Air, Soil, Wood, Leaves, Plant, Glass, Ice, Snow, Ceramic, Cloth, Brick }
-    public enum EnumTool { Axe, Pickaxe }
+    public enum EnumTool { Axe }
     public enum EnumHandling { PassThrough, PreventDefault }
     public enum EnumTreeFellingBehavior { NoChop, Chop, ChopSpreadVertical }
     public enum EnumDamageSource { Block }
