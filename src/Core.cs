@@ -136,7 +136,7 @@ namespace FallingTree
                         if (placedBlock != null && placedBlock.Id != 0)
                         {
                             Block targetAt = __instance.World.BlockAccessor.GetBlock(finalPos);
-                            bool canSetAtOriginal = (targetAt == null || targetAt.Id == 0 || targetAt.Replaceable >= placedBlock.Replaceable);
+                            bool canSetAtOriginal = (targetAt == null || targetAt.Id == 0 || targetAt.Replaceable > placedBlock.Replaceable);
 
                             if (landedOnLeaves)
                             {
@@ -528,6 +528,12 @@ namespace FallingTree
                 if (belowCBlk.BlockMaterial == EnumBlockMaterial.Leaves)
                 {
                     // avoid sliding onto another leaf below
+                    continue;
+                }
+                Block candBlk = ba.GetBlock(cand);
+                if (candBlk != null && candBlk.Id != 0 && candBlk.Replaceable <= target.Replaceable)
+                {
+                    // candidate cell taken by a block no more replaceable than ours
                     continue;
                 }
 

@@ -46,6 +46,10 @@ namespace FallingTree.Tests
             Run("/ftplace leaves false", "fill 40 1 0 40 5 0 log-grown-oak", "fill 39 5 -1 41 6 1 leaves-grown-oak", "chop 40 1 0 90", "tick 200");
             Assert.Equal(18, BlocksAboveGround.Count(c => c == "leaves-grown-oak"));
             Assert.Equal("log-placed-oak-we", CodeAt(40, 4, 0));
+
+            // a log landing on leaves slides past a taken neighbour cell; one that lands inside it rests on top
+            Run("fill 60 0 0 60 0 0 leaves-grown-oak", "fill 60 1 0 60 2 0 log-grown-oak", "fill 61 1 0 61 1 0 soil", "chop 60 1 0 90", "tick 100");
+            Assert.Equal(new[] { "log-placed-oak-we", "soil", "log-placed-oak-we" }, new[] { CodeAt(59, 1, 0), CodeAt(61, 1, 0), CodeAt(61, 2, 0) });
         }
 
         [Fact]

@@ -46,7 +46,7 @@ namespace FallingTree.Tests
             {
                 var drawn = Frame();
                 Assert.Equal(new[] { 1f, 1f, 1f, 1f }, drawn[branchy].Tint);
-                Assert.Equal(new[] { 88, 132, 44, 255 }, drawn[leaf].Tint.Select(c => (int)Math.Round(c * 255))); // the tinted average colour
+                Assert.Equal(new[] { 128, 191, 64, 255 }, drawn[leaf].Tint.Select(c => (int)Math.Round(c * 255))); // the colour map's tint: tinted over untinted colour
             }
 
             Assert.Equal(meshes + 1, Game.Client.Uploads.Count);

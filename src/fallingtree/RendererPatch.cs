@@ -119,7 +119,7 @@ namespace FallingTree
                 int colNoTint = faller.Block.GetColorWithoutTint(capi, pos);
                 // Convert ints into normalized floats (renderer likes 0..1 in tint).
                 float worldR, worldG, worldB, worldA;
-                if (colNoTint >= 0)
+                if (colNoTint != 0)
                 {
                     float tcR = ((colWithTint) & 0xFF) / 255f;
                     float tcG = ((colWithTint >> 8) & 0xFF) / 255f;
