@@ -239,9 +239,9 @@ namespace FallingTree
             if (byPlayer == null) return true;
 
             // Axe mode only.
-            int topY;
-            int entranceY;
-            Stack<BlockPos> logPositions = FallingEntityPatch.FindTreeLikeAxe(world, blockSel.Position, out topY, out entranceY);
+            int resistance;
+            int woodTier;
+            Stack<BlockPos> logPositions = FallingEntityPatch.FindTreeLikeAxe(world, blockSel.Position, out resistance, out woodTier);
             if (logPositions == null || logPositions.Count == 0) return true;
 
             // Bushes / single-piece saplings (or lone-standing target) go through vanilla single-
@@ -408,10 +408,10 @@ namespace FallingTree
             if (byPlayer == null) return true;
 
             // Run flood fill to decide if this is a tree-like felling event.
-            int topY;
-            int entranceY;
+            int resistance;
+            int woodTier;
             Stack<BlockPos> logPositions = FallingEntityPatch.FindTreeLikeAxe(
-                world, blockSel.Position, out topY, out entranceY);
+                world, blockSel.Position, out resistance, out woodTier);
             if (logPositions == null || logPositions.Count == 0) return true;
 
             // Bushes / single-piece saplings (or lone-standing target) go through vanilla single-

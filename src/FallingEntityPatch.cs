@@ -198,14 +198,14 @@ namespace FallingTree
             // 2) Leaves: place the leaf block at the landing spot when allowed
             if (mat == EnumBlockMaterial.Leaves && leavesCanPlace)
             {
-                Block targetAt2 = __instance.Block;
-                if (targetAt2 != null && targetAt2.Id != 0)
+                Block leavesBlock = __instance.Block;
+                if (leavesBlock != null && leavesBlock.Id != 0)
                 {
-                    Block at2 = __instance.World.BlockAccessor.GetBlock(finalPos);
-                    bool canSet = (at2 == null || at2.Id == 0 || at2.Replaceable >= targetAt2.Replaceable);
+                    Block targetAt = __instance.World.BlockAccessor.GetBlock(finalPos);
+                    bool canSet = (targetAt == null || targetAt.Id == 0 || targetAt.Replaceable >= leavesBlock.Replaceable);
                     if (canSet)
                     {
-                        __instance.World.BlockAccessor.SetBlock(targetAt2.Id, finalPos);
+                        __instance.World.BlockAccessor.SetBlock(leavesBlock.Id, finalPos);
                         ApplyImpactDamage(__instance, finalPos, motionY);
                         __instance.Die();
                         return false;
@@ -294,7 +294,7 @@ namespace FallingTree
                 bool isLeaves = __instance.Block.BlockMaterial == EnumBlockMaterial.Leaves;
 
                 if (leavesBranchyVar) hspeed *= BranchyHSpeedMul;
-                else if (isLeaves) hspeed *= BranchyHSpeedMul;
+                else if (isLeaves) hspeed *= LeavesHSpeedMul;
 
                 // Over logs or leaves, damp the horizontal drift
                 var below = __instance.World.BlockAccessor.GetBlock(__instance.ServerPos.AsBlockPos.DownCopy());
@@ -686,18 +686,18 @@ namespace FallingTree
                     world.BlockAccessor.SetBlock(0, pos);
                     var ef = new EntityBlockFalling(b, world.BlockAccessor.GetBlockEntity(pos), pos, null, dmg, true, 0f);
 
-                    SyncedTreeAttribute wveef = ef.WatchedAttributes;
-                    wveef.SetBool("fallingtree:dropOnImpact", true);
-                    wveef.SetBool("fallingtree:sideways", true);
-                    wveef.SetFloat("fallingtree:dirX", dirX);
-                    wveef.SetFloat("fallingtree:dirZ", dirZ);
-                    if (cutY != int.MinValue) wveef.SetInt("fallingtree:cutY", cutY);
+                    SyncedTreeAttribute efAttrs = ef.WatchedAttributes;
+                    efAttrs.SetBool("fallingtree:dropOnImpact", true);
+                    efAttrs.SetBool("fallingtree:sideways", true);
+                    efAttrs.SetFloat("fallingtree:dirX", dirX);
+                    efAttrs.SetFloat("fallingtree:dirZ", dirZ);
+                    if (cutY != int.MinValue) efAttrs.SetInt("fallingtree:cutY", cutY);
 
                     float frac = GameMath.Clamp((pos.Y - minY) / (float)range, 0f, 1f);
                     float speedForBlock = Math.Max(DominoMinHSpeed, 0.40f * frac);
                     speedForBlock = GameMath.Clamp(speedForBlock, 0f, HSpeedClampMax);
-                    wveef.SetFloat("fallingtree:hspeed", speedForBlock);
-                    if (isLeaf) wveef.SetBool("fallingtree:isLeaves", true);
+                    efAttrs.SetFloat("fallingtree:hspeed", speedForBlock);
+                    if (isLeaf) efAttrs.SetBool("fallingtree:isLeaves", true);
 
                     world.SpawnEntity(ef);
                 }
@@ -706,17 +706,17 @@ namespace FallingTree
             }
             else if (SingleBlockDominoMats.Contains(hitBlockMatch.BlockMaterial))
             {
-                Entity existing2 = world.GetNearestEntity(hitPos.ToVec3d().Add(0.5, 0.5, 0.5), 1f, 1.5f,
+                Entity existing = world.GetNearestEntity(hitPos.ToVec3d().Add(0.5, 0.5, 0.5), 1f, 1.5f,
                     (Entity ent) => ent is EntityBlockFalling be && be.initialPos.Equals(hitPos));
-                if (existing2 == null)
+                if (existing == null)
                 {
-                    var ef2 = new EntityBlockFalling(hitBlockMatch, world.BlockAccessor.GetBlockEntity(hitPos), hitPos, null, 0f, true, 0f);
-                    SyncedTreeAttribute wvef2 = ef2.WatchedAttributes;
-                    wvef2.SetBool("fallingtree:sideways", true);
-                    wvef2.SetFloat("fallingtree:dirX", dirX);
-                    wvef2.SetFloat("fallingtree:dirZ", dirZ);
-                    wvef2.SetFloat("fallingtree:hspeed", Math.Min(MaxDownSpeed, 0.40f));
-                    world.SpawnEntity(ef2);
+                    var ef = new EntityBlockFalling(hitBlockMatch, world.BlockAccessor.GetBlockEntity(hitPos), hitPos, null, 0f, true, 0f);
+                    SyncedTreeAttribute efAttrs = ef.WatchedAttributes;
+                    efAttrs.SetBool("fallingtree:sideways", true);
+                    efAttrs.SetFloat("fallingtree:dirX", dirX);
+                    efAttrs.SetFloat("fallingtree:dirZ", dirZ);
+                    efAttrs.SetFloat("fallingtree:hspeed", Math.Min(MaxDownSpeed, 0.40f));
+                    world.SpawnEntity(ef);
                 }
             }
         }
@@ -894,11 +894,11 @@ namespace FallingTree
                 Vec3i neighbourPos = Vec3i.DirectAndIndirectNeighbours[i];
                 BlockPos npos = new BlockPos(pos.X + neighbourPos.X, pos.Y + neighbourPos.Y, pos.Z + neighbourPos.Z);
 
-                float horDistSq = GameMath.Sqrt(npos.HorDistanceSqTo(startPos.X, startPos.Z));
+                float horDist = GameMath.Sqrt(npos.HorDistanceSqTo(startPos.X, startPos.Z));
                 float yDist = npos.Y - startPos.Y;
 
                 float spreadMul = chopSpreadVertical ? 0.5f : 2f;
-                if (horDistSq - 1 >= spreadMul * yDist || visited.Contains(npos))
+                if (horDist - 1 >= spreadMul * yDist || visited.Contains(npos))
                 {
                     continue;
                 }
@@ -911,11 +911,11 @@ namespace FallingTree
 
                 string blockFellingGroupCode = block.Attributes?["treeFellingGroupCode"].AsString(null);
                 bool match = false;
-                bool issameleaf = block.BlockMaterial == EnumBlockMaterial.Leaves;
+                bool isLeaf = block.BlockMaterial == EnumBlockMaterial.Leaves;
                 Queue<Vec4i> targetQueue = queue;
 
                 // enable breaking trees with different but similar top to the log. this is because leaves are confusing it
-                if (blockFellingGroupCode != null && treeFellingGroupCode != null && issameleaf && blockFellingGroupCode.Length >= 2 && treeFellingGroupCode.Length >= 2 && blockFellingGroupCode[0] >= '1' && blockFellingGroupCode[0] <= '7' && treeFellingGroupCode[0] >= '1' && treeFellingGroupCode[0] <= '7')
+                if (blockFellingGroupCode != null && treeFellingGroupCode != null && isLeaf && blockFellingGroupCode.Length >= 2 && treeFellingGroupCode.Length >= 2 && blockFellingGroupCode[0] >= '1' && blockFellingGroupCode[0] <= '7' && treeFellingGroupCode[0] >= '1' && treeFellingGroupCode[0] <= '7')
                 {
                     match = blockFellingGroupCode[0] == treeFellingGroupCode[0] && blockFellingGroupCode.Substring(1).EndsWith(treeFellingGroupCode.Substring(1), StringComparison.Ordinal);  // leaves: same digit prefix, and the rest must end with the tree's group code
 
@@ -926,13 +926,13 @@ namespace FallingTree
 
                 if (!match)
                 {
-                    if (blockFellingGroupCode != null && leafqueue != null && issameleaf != false && blockFellingGroupCode.Length >= 2 && blockFellingGroupCode[0] >= '1' && blockFellingGroupCode[0] <= '7')
+                    if (blockFellingGroupCode != null && leafqueue != null && isLeaf != false && blockFellingGroupCode.Length >= 2 && blockFellingGroupCode[0] >= '1' && blockFellingGroupCode[0] <= '7')
                     {
                         if (!blockFellingGroupCode.Substring(1).EndsWith(treeFellingGroupCode, StringComparison.Ordinal)) continue;
                         targetQueue = leafqueue; // put leaves on leaves queue to process differently. this is in effect for chopped trees only
 
-                        int tmp = GameMath.Clamp(blockFellingGroupCode[0] - '0', 1, 7);
-                        if (adjacentLeaves != null) adjacentLeaves[tmp - 1]++;
+                        int leafDigit = GameMath.Clamp(blockFellingGroupCode[0] - '0', 1, 7);
+                        if (adjacentLeaves != null) adjacentLeaves[leafDigit - 1]++;
                     }
                     else
                     {

@@ -195,9 +195,9 @@ namespace FallingTree
                 tilt = GameMath.Clamp((float)(speed * TiltFromSpeedScale), 0f, 1f);
             }
             tilt = GameMath.Clamp(tilt, 0f, 1f);
-            float Kb = isLeavesBranchy ? TiltEaseK_Branchy :
+            float easeK = isLeavesBranchy ? TiltEaseK_Branchy :
                            isLeaves ? TiltEaseK_Leaves : TiltEaseK_Logs;
-            float tiltEased = (float)((1.0 - Math.Exp(-Kb * tilt)) / (1.0 - Math.Exp(-Kb)));
+            float tiltEased = (float)((1.0 - Math.Exp(-easeK * tilt)) / (1.0 - Math.Exp(-easeK)));
 
             // Smooth it a bit against the stored value (low-pass)
             float tiltC = faller_ent.Attributes.GetFloat("fallingtree:_tiltC", 0f);
