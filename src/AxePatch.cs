@@ -252,7 +252,7 @@ namespace FallingTree
             {
                 Block b = world.BlockAccessor.GetBlock(p);
                 if (b == null || b.Id == 0 || b.BlockMaterial != EnumBlockMaterial.Wood) continue;
-                bool isLogLike = (bool)(b.Code?.Path?.IndexOf("log", StringComparison.OrdinalIgnoreCase) >= 0);
+                bool isLogLike = b.Code?.Path?.IndexOf("log", StringComparison.OrdinalIgnoreCase) >= 0;
                 string gc = b.Attributes?["treeFellingGroupCode"].AsString(null);
                 int gi = b.Attributes?["treeFellingGroupSpreadIndex"].AsInt(0) ?? 0;
                 if (isLogLike || (!string.IsNullOrEmpty(gc) && gi >= 2))
@@ -359,7 +359,7 @@ namespace FallingTree
                     falling.WatchedAttributes.SetFloat("fallingtree:dirX", ctx.DirX);
                     falling.WatchedAttributes.SetFloat("fallingtree:dirZ", ctx.DirZ);
                     falling.WatchedAttributes.SetInt("fallingtree:cutY", ctx.CutY);
-                    float rankT = GameMath.Clamp((float)(s.Pos.Y - ctx.MinY) / (float)ctx.SpanY, 0f, 1f);
+                    float rankT = GameMath.Clamp((float)(s.Pos.Y - ctx.MinY) / ctx.SpanY, 0f, 1f);
                     float rankHSpeed = MinTargetHSpeed + (TargetHSpeed - MinTargetHSpeed) * rankT;
                     falling.WatchedAttributes.SetFloat("fallingtree:hspeed", rankHSpeed);
 
@@ -422,7 +422,7 @@ namespace FallingTree
             {
                 Block b = world.BlockAccessor.GetBlock(p);
                 if (b == null || b.Id == 0 || b.BlockMaterial != EnumBlockMaterial.Wood) continue;
-                bool isLogLike = (bool)(b.Code?.Path?.IndexOf("log", StringComparison.OrdinalIgnoreCase) >= 0);
+                bool isLogLike = b.Code?.Path?.IndexOf("log", StringComparison.OrdinalIgnoreCase) >= 0;
                 string gc = b.Attributes?["treeFellingGroupCode"].AsString(null);
                 int gi = b.Attributes?["treeFellingGroupSpreadIndex"].AsInt(0) ?? 0;
                 if (isLogLike || (!string.IsNullOrEmpty(gc) && gi >= 2))
@@ -543,7 +543,7 @@ namespace FallingTree
                     falling.WatchedAttributes.SetFloat("fallingtree:dirX", ctx.DirX);
                     falling.WatchedAttributes.SetFloat("fallingtree:dirZ", ctx.DirZ);
                     falling.WatchedAttributes.SetInt("fallingtree:cutY", ctx.CutY);
-                    float rankT = GameMath.Clamp((float)(s.Pos.Y - ctx.MinY) / (float)ctx.SpanY, 0f, 1f);
+                    float rankT = GameMath.Clamp((float)(s.Pos.Y - ctx.MinY) / ctx.SpanY, 0f, 1f);
                     float rankHSpeed = MinTargetHSpeed + (TargetHSpeed - MinTargetHSpeed) * rankT;
                     falling.WatchedAttributes.SetFloat("fallingtree:hspeed", rankHSpeed);
 

@@ -41,11 +41,11 @@ namespace FallingTree
         static bool OnFallToGround_Prefix(EntityBlockFalling __instance, double motionY)
         {
             if (__instance.Api.World.Side != EnumAppSide.Server) return true;
-            if (!((TreeAttribute)__instance.WatchedAttributes).GetBool("fallingtree:dropOnImpact", false)) return true;
+            if (!__instance.WatchedAttributes.GetBool("fallingtree:dropOnImpact", false)) return true;
 
             EnumBlockMaterial mat = __instance.Block.BlockMaterial;
             if (mat != EnumBlockMaterial.Wood && mat != EnumBlockMaterial.Leaves) return true;
-            bool forcePlace = ((TreeAttribute)__instance.WatchedAttributes).GetBool("fallingtree:forcePlace", false);
+            bool forcePlace = __instance.WatchedAttributes.GetBool("fallingtree:forcePlace", false);
 
             BlockPos finalPos = __instance.ServerPos.AsBlockPos;
             BlockPos below = finalPos.DownCopy();
@@ -68,8 +68,7 @@ namespace FallingTree
                     else
                     {
                         bool leavesBranchy = (__instance.Block is BlockFruitTreeBranch) || (__instance.Block?.Code?.Path?.StartsWith("fruittree-") == true);
-                        bool isCuttingPolicy = ((TreeAttribute)__instance.WatchedAttributes).GetBool("fallingtree:forcePlace", false);
-                        bool canPlace = !leavesBranchy && (isCuttingPolicy || (PlaceOnImpact && PlaceLeavesOnImpact));
+                        bool canPlace = !leavesBranchy && (forcePlace || (PlaceOnImpact && PlaceLeavesOnImpact));
                         if (canPlace)
                         {
                             return true;
@@ -165,8 +164,7 @@ namespace FallingTree
                                 {
                                     // landing spot taken: rest on the first free spot above that has a solid top below it
                                     IBlockAccessor ba = __instance.World.BlockAccessor;
-                                    BlockPos searchStart = finalPos.UpCopy();
-                                    BlockPos s = searchStart.Copy();
+                                    BlockPos s = finalPos.UpCopy();
                                     int maxSy = ba.MapSizeY - 1;
                                     while (s.Y <= maxSy)
                                     {
@@ -216,15 +214,14 @@ namespace FallingTree
             // 3) Fruit Tree Branch impact: drop "Fruit Tree Cutting" item at final position (branch ⇒ cutting)
             if (isFruitTreeBranch)
             {
-                var wv = __instance.WatchedAttributes;
-                string part = wv.GetString("fruittree:part", null);
+                string part = entityAttrs.GetString("fruittree:part", null);
                 if (part == "branch")
                 {
                     Block cutting = __instance.Api.World.GetBlock(new AssetLocation("fruittree-cutting"));
                     if (cutting != null && cutting.Id != 0)
                     {
                         ItemStack stack = new ItemStack(cutting, 1);
-                        string species = wv.GetString("fruittree:species", null);
+                        string species = entityAttrs.GetString("fruittree:species", null);
                         if (!string.IsNullOrEmpty(species)) stack.Attributes.SetString("type", species);
 
                         Vec3d popAt = finalPos.ToVec3d().Add(0.5, 0.5, 0.5);
@@ -463,7 +460,7 @@ namespace FallingTree
 
             for (int s = 0; s <= stepsSide; s++)
             {
-                double tSide = (double)s / (double)stepsSide;
+                double tSide = (double)s / stepsSide;
                 double sx = lastX + dx * tSide;
                 double sy = lastY + dy * tSide;
                 double sz = lastZ + dz * tSide;
@@ -770,8 +767,8 @@ namespace FallingTree
                 postfix: new HarmonyMethod(typeof(FallingEntityPatch), nameof(OnGameTick_Postfix))
             );
         }
-        private static readonly System.Collections.Generic.HashSet<EnumBlockMaterial> SingleBlockDominoMats =
-            new System.Collections.Generic.HashSet<EnumBlockMaterial>
+        private static readonly HashSet<EnumBlockMaterial> SingleBlockDominoMats =
+            new HashSet<EnumBlockMaterial>
             {
                 EnumBlockMaterial.Glass,
                 EnumBlockMaterial.Ceramic,
@@ -940,8 +937,7 @@ namespace FallingTree
                     }
                 }
 
-                int? spreadIndexR = block.Attributes?["treeFellingGroupSpreadIndex"].AsInt(0);
-                int spreadIndex = spreadIndexR != null ? (int)spreadIndexR : 0;
+                int spreadIndex = block.Attributes?["treeFellingGroupSpreadIndex"].AsInt(0) ?? 0;
 
                 if (pos.W >= spreadIndex)
                 {

@@ -35,11 +35,11 @@ namespace FallingTree
 			if (!string.IsNullOrEmpty(impactMulStr))
 			{
 				string normalized = impactMulStr.Replace(',', '.');
-				if (float.TryParse(normalized, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var v) && v >= 0f)
+				if (float.TryParse(normalized, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) && v >= 0f)
 					impactMul = v;
 			}
 			FallingEntityPatch.SetImpactDamageMul(impactMul);
-			api.World.Config.SetString("fallingtree:impactDamageMul", impactMul.ToString(System.Globalization.CultureInfo.InvariantCulture));
+			api.World.Config.SetString("fallingtree:impactDamageMul", impactMul.ToString(CultureInfo.InvariantCulture));
 
 			api.ChatCommands.Create("ftplace")
 				.WithDescription("Place logs on solid ground. Use /ftplace leaves to toggle leaves to be placed or drop.")
@@ -79,7 +79,7 @@ namespace FallingTree
 				return TextCommandResult.Success("[FallingTree] place on impact set to " + (mode ? "true" : "false"));
 			}
 
-			if (arg.Equals("leaves", System.StringComparison.OrdinalIgnoreCase))
+			if (arg.Equals("leaves", StringComparison.OrdinalIgnoreCase))
 			{
 				string arg2 = args?.RawArgs?.PopWord();
 				if (string.IsNullOrEmpty(arg2))

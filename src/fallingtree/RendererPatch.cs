@@ -167,8 +167,7 @@ namespace FallingTree
             double dz = curPos.Z - cam.Z;
 
             // --- Read NaN-safe yaw source ---
-            var faller_ent = faller; // EntityBlockFalling
-            var att = faller_ent.WatchedAttributes;
+            var att = faller.WatchedAttributes;
             float dirX = att.GetFloat("fallingtree:dirX", 1f);
             float dirZ = att.GetFloat("fallingtree:dirZ", 0f);
 
@@ -182,9 +181,9 @@ namespace FallingTree
                                 : (float)Math.Atan2(dirX, dirZ);
 
             // Post-ground fallback: if near-zero, reuse last yaw
-            float yawc = faller_ent.Attributes.GetFloat("fallingtree:_yawc", yawTarget);
+            float yawc = faller.Attributes.GetFloat("fallingtree:_yawc", yawTarget);
             float yaw = (Math.Abs(vx) > 1.0e-4 || Math.Abs(vz) > 1.0e-4) ? yawTarget : yawc;
-            faller_ent.Attributes.SetFloat("fallingtree:_yawc", yaw);
+            faller.Attributes.SetFloat("fallingtree:_yawc", yaw);
 
             // --- Determine desired tilt amount (speed-proportional) ---
             float tilt = att.GetFloat("fallingtree:tilt", float.NaN); // from server
@@ -200,10 +199,10 @@ namespace FallingTree
             float tiltEased = (float)((1.0 - Math.Exp(-easeK * tilt)) / (1.0 - Math.Exp(-easeK)));
 
             // Smooth it a bit against the stored value (low-pass)
-            float tiltC = faller_ent.Attributes.GetFloat("fallingtree:_tiltC", 0f);
+            float tiltC = faller.Attributes.GetFloat("fallingtree:_tiltC", 0f);
             float tiltSeg = tiltC + (tiltEased - tiltC) * TiltLerpFactor;
             if (tiltSeg < tiltC) tiltSeg = tiltC; // Prevent negative jump backs
-            faller_ent.Attributes.SetFloat("fallingtree:_tiltC", tiltSeg);
+            faller.Attributes.SetFloat("fallingtree:_tiltC", tiltSeg);
 
             // Convert to actual radians via the max range
             float maxR = isLeavesBranchy ? TiltMaxRadians_Branchy :
