@@ -691,7 +691,7 @@ namespace FallingTree
                     if (cutY != int.MinValue) efAttrs.SetInt("fallingtree:cutY", cutY);
 
                     float frac = GameMath.Clamp((pos.Y - minY) / (float)range, 0f, 1f);
-                    float speedForBlock = Math.Max(DominoMinHSpeed, 0.40f * frac);
+                    float speedForBlock = Math.Max(DominoMinHSpeed, DefaultHSpeed * frac);
                     speedForBlock = GameMath.Clamp(speedForBlock, 0f, HSpeedClampMax);
                     efAttrs.SetFloat("fallingtree:hspeed", speedForBlock);
                     if (isLeaf) efAttrs.SetBool("fallingtree:isLeaves", true);
@@ -712,7 +712,7 @@ namespace FallingTree
                     efAttrs.SetBool("fallingtree:sideways", true);
                     efAttrs.SetFloat("fallingtree:dirX", dirX);
                     efAttrs.SetFloat("fallingtree:dirZ", dirZ);
-                    efAttrs.SetFloat("fallingtree:hspeed", Math.Min(MaxDownSpeed, 0.40f));
+                    efAttrs.SetFloat("fallingtree:hspeed", Math.Min(MaxDownSpeed, DefaultHSpeed));
                     world.SpawnEntity(ef);
                 }
             }
